@@ -69,7 +69,7 @@ public sealed class HttpPatchSource : IPatchSource, IDisposable
         done = file.Length;
         // A partial longer than the chunk cannot be resumed, so it fails here rather than
         // producing a bad hash later.
-        if (done > chunk.Bytes) throw new InvalidDataException("Partial too large.");
+        if (done > chunk.Size) throw new InvalidDataException("Partial too large.");
 
         using SHA256 hasher = SHA256.Create();
         // Existing partial bytes are hashed first, so the final hash covers the whole chunk and
@@ -80,14 +80,14 @@ public sealed class HttpPatchSource : IPatchSource, IDisposable
         while ((n = await file.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
             hasher.TransformBlock(buffer, 0, n, null, 0);
 
-        while (done < chunk.Bytes)
+        while (done < chunk.Size)
         {
             using var request = new HttpRequestMessage(
                 HttpMethod.Get,
-                new Uri(root, chunk.File));
+                new Uri(root, Format.ChunkKey(chunk.Hash)));
             // Requests only the missing tail, from the bytes already on disk through the last byte
             // of the chunk.
-            request.Headers.Range = new(done, chunk.Bytes - 1);
+            request.Headers.Range = new(done, chunk.Size - 1);
             using var response = await http.SendAsync(
                 request,
                 HttpCompletionOption.ResponseHeadersRead,
@@ -98,18 +98,18 @@ public sealed class HttpPatchSource : IPatchSource, IDisposable
                 response.Content.Headers.ContentRange is not { From: { } from } ||
                 response.Content.Headers.ContentRange.To is not { } to ||
                 from != done ||
-                to != chunk.Bytes - 1 ||
+                to != chunk.Size - 1 ||
                 response.Content.Headers.ContentLength !=
-                    chunk.Bytes - done)
+                    chunk.Size - done)
                 throw new HttpRequestException("Bad range response.");
 
             await using Stream stream = await response.Content
                 .ReadAsStreamAsync(ct).ConfigureAwait(false);
-            while (done < chunk.Bytes)
+            while (done < chunk.Size)
             {
                 // Reads are capped at the bytes still owed, so a server that sends extra data
                 // never pushes the file past the chunk size.
-                var slice = (int)Math.Min(buffer.Length, chunk.Bytes - done);
+                var slice = (int)Math.Min(buffer.Length, chunk.Size - done);
                 var read = await stream.ReadAsync(
                     buffer.AsMemory(0, slice),
                     ct).ConfigureAwait(false);
@@ -126,7 +126,7 @@ public sealed class HttpPatchSource : IPatchSource, IDisposable
         hasher.TransformFinalBlock([], 0, 0);
         var actual = Convert.ToHexString(hasher.Hash!).ToLowerInvariant();
         // Compares against lowercase hex, so the expected hash must be stored in lowercase.
-        if (actual != chunk.Sha256) throw new InvalidDataException("Bad hash.");
+        if (actual != chunk.Hash) throw new InvalidDataException("Bad hash.");
     }
 
     public void Dispose() => http.Dispose();

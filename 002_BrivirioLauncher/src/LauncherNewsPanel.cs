@@ -304,12 +304,12 @@ internal sealed class LauncherNewsPanel : UserControl
         using var small = new Font("Segoe UI", 8); using var body = new Font("Segoe UI", 10);
         // NEW appears only on the featured article while unread, matching the header button text.
         var label = "UPDATE " + Version(n) + (n.ContentVersion == Featured?.ContentVersion && !read.Contains(n.ContentVersion) ? "  ·  NEW" : "");
-        TextRenderer.DrawText(g, label, small, new(x, e.Bounds.Y + (int)(10 * scale), width, (int)(17 * scale)), Theme.Gold,
+        TextRenderer.DrawText(g, label, small, new Rectangle(x, e.Bounds.Y + (int)(10 * scale), width, (int)(17 * scale)), Theme.Gold,
             TextFormatFlags.EndEllipsis);
-        TextRenderer.DrawText(g, n.Title, body, new(x, e.Bounds.Y + (int)(30 * scale), width, (int)(35 * scale)), Theme.Text,
+        TextRenderer.DrawText(g, n.Title, body, new Rectangle(x, e.Bounds.Y + (int)(30 * scale), width, (int)(35 * scale)), Theme.Text,
             TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
         TextRenderer.DrawText(g, n.PublishedUtc.ToLocalTime().ToString("dd MMM yyyy", System.Globalization.CultureInfo.CurrentCulture),
-            small, new(x, e.Bounds.Bottom - (int)(23 * scale), width, (int)(17 * scale)), Theme.Muted,
+            small, new Rectangle(x, e.Bounds.Bottom - (int)(23 * scale), width, (int)(17 * scale)), Theme.Muted,
             TextFormatFlags.EndEllipsis);
         e.DrawFocusRectangle();
     }

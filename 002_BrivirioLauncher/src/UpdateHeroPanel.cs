@@ -86,14 +86,14 @@ internal sealed class UpdateHeroPanel : Panel
             ? "WELCOME TO STONEWAKE"
             : $"LATEST UPDATE {LauncherNewsPanel.Version(article)}   ·   {article.PublishedUtc.ToLocalTime():dd MMMM yyyy}";
         TextRenderer.DrawText(g, kickerLabel, kicker,
-            new(left, (int)(30 * s), textWidth, (int)(25 * s)), Theme.Gold,
+            new Rectangle(left, (int)(30 * s), textWidth, (int)(25 * s)), Theme.Gold,
             TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
         var titleText = article?.FeatureTitle ?? "Your next adventure awaits.";
         var titleHeight = TextRenderer.MeasureText(
             g, titleText, title, new(textWidth, int.MaxValue),
             TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height;
         TextRenderer.DrawText(g, titleText, title,
-            new(left, (int)(69 * s), textWidth, titleHeight),
+            new Rectangle(left, (int)(69 * s), textWidth, titleHeight),
             Theme.Text, TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
         // Summary starts 18 logical pixels below the measured title height, so multi-line titles
         // push it down.
@@ -101,7 +101,7 @@ internal sealed class UpdateHeroPanel : Panel
         // Summary height stops 18 logical pixels above the read button and becomes zero instead of
         // negative when space runs out.
         TextRenderer.DrawText(g, article?.Summary ?? "An untamed world. A place to call home.",
-            body, new(left, bodyTop, Math.Min(textWidth, (int)(500 * s)), Math.Max(0, read.Top - bodyTop - (int)(18 * s))),
+            body, new Rectangle(left, bodyTop, Math.Min(textWidth, (int)(500 * s)), Math.Max(0, read.Top - bodyTop - (int)(18 * s))),
             Theme.Text, TextFormatFlags.WordBreak | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
     }
 
