@@ -130,3 +130,61 @@ public sealed record LauncherUpdateAck(
     string Nonce,
     long Sequence,
     string ExecutableHash);
+
+public sealed partial class LauncherUpdater
+{
+    public const string ArtifactType = "brivirio-launcher";
+    public const string Platform = "win-x64";
+    private const long MaximumPackageBytes = 1L << 30;
+
+    /// <summary>
+    /// Checks the signature against the pinned key, then the fields LauncherRelease leaves
+    /// unchecked. With requireNewer, a release that is not newer than the running one, or that
+    /// failed before, gives null.
+    /// </summary>
+    public VerifiedLauncherRelease? Verify(byte[] envelope, bool requireNewer)
+    {
+        LauncherRelease release;
+        try
+        {
+            if (envelope.Length > 65_536) throw new InvalidDataException("Launcher metadata too large.");
+            release = Format.Read<LauncherRelease>(Format.SignedPayload(envelope, _publicKey));
+            var download = new Uri(release.DownloadUrl);
+            if (release.Schema != 1 || release.ArtifactType != ArtifactType || release.Platform != Platform || release.Sequence < 1 ||
+                release.PackageBytes is < 1 or > MaximumPackageBytes || release.ExecutableBytes is < 1 or > MaximumPackageBytes ||
+                download.Scheme != Uri.UriSchemeHttps || download.UserInfo.Length != 0 || download.Fragment.Length != 0 ||
+                !string.Equals(download.Host, BaseUri.Host, StringComparison.OrdinalIgnoreCase) || download.Port != BaseUri.Port)
+                throw new InvalidDataException("Unsupported launcher release.");
+            Format.ValidateName(release.LauncherVersion);
+            foreach (var hash in new[] { release.PackageSha256, release.ExecutableSha256, release.ConfigurationSha256, release.ReadmeSha256 }) Format.ValidateHash(hash);
+        }
+        catch (Exception exception) when (exception is CryptographicException or FormatException or JsonException or NullReferenceException or ArgumentException)
+        {
+            throw new InvalidDataException("Malformed or untrusted launcher release.", exception);
+        }
+        var manifestHash = Format.Hash(envelope);
+        if (requireNewer && (release.Sequence <= _currentSequence || FailedBefore(manifestHash))) return null;
+        return new(release, envelope, manifestHash);
+    }
+
+    /// <summary>
+    /// Moves the staged file over the destination, keeping the old one at backup when one is
+    /// given, and retries for up to ten seconds while the file is still in use.
+    /// </summary>
+    private static async Task ReplaceAsync(string source, string destination, string? backup, CancellationToken ct = default)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                if (backup is null) File.Move(source, destination, true);
+                else File.Replace(source, destination, backup, ignoreMetadataErrors: true);
+                return;
+            }
+            catch (Exception exception) when (attempt < 40 && exception is UnauthorizedAccessException or IOException and not FileNotFoundException and not DirectoryNotFoundException)
+            {
+                await Task.Delay(250, ct);
+            }
+        }
+    }
+}

@@ -58,6 +58,10 @@ public static partial class Format {
    var signed=Read<SignedManifest>(envelope);var payload=Convert.FromBase64String(signed.Payload);using var key=ECDsa.Create();key.ImportFromPem(publicKey.AsSpan());if(key.KeySize!=256||!key.VerifyData(payload,Convert.FromBase64String(signed.Signature),HashAlgorithmName.SHA256))throw new InvalidDataException("Release signature rejected.");var m=Read<Manifest>(payload);Validate(m);return m;
   }catch(Exception ex) when(ex is CryptographicException or FormatException or JsonException or NullReferenceException or ArgumentException){throw new InvalidDataException("Malformed or untrusted release manifest.",ex);}}
  /// <summary>
+ /// The payload of a signed envelope, returned only once its P-256 signature over those exact bytes checks out.
+ /// </summary>
+ public static byte[] SignedPayload(byte[] envelope,string publicKey){var signed=Read<SignedManifest>(envelope);var payload=Convert.FromBase64String(signed.Payload);using var key=ECDsa.Create();key.ImportFromPem(publicKey.AsSpan());if(key.KeySize!=256||!key.VerifyData(payload,Convert.FromBase64String(signed.Signature),HashAlgorithmName.SHA256))throw new InvalidDataException("Signature rejected.");return payload;}
+ /// <summary>
  /// Flush(true) reaches disk before the rename, so a crash leaves either the old file or the new
  /// one, never a partial one.
  /// </summary>

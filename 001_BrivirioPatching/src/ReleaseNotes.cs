@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Json;
 
 namespace Brivirio.Patching;
 public sealed record ReleaseNote(string ContentVersion, long GameSequence, DateTimeOffset PublishedUtc, string Title, string FeatureTitle, string Summary, string[] Highlights, ReleaseNotesSection[] Sections);
@@ -69,6 +70,23 @@ public static class ReleaseNotesFormat
         // against the same limit readers enforce.
         if (envelope.Length > MaximumBytes) throw new InvalidDataException("Notes feed is too large.");
         return envelope;
+    }
+    /// <summary>
+    /// Size cap, signature, then Validate; every failure is an InvalidDataException.
+    /// </summary>
+    public static VerifiedReleaseNotes Verify(byte[] envelope, string publicKey, string channel)
+    {
+        if (envelope.Length > MaximumBytes) throw new InvalidDataException("Notes feed is too large.");
+        try
+        {
+            var feed = Format.Read<ReleaseNotesFeed>(Format.SignedPayload(envelope, publicKey));
+            Validate(feed, channel);
+            return new(feed, envelope, Format.Hash(envelope));
+        }
+        catch (Exception exception) when (exception is CryptographicException or FormatException or JsonException or NullReferenceException or ArgumentException)
+        {
+            throw new InvalidDataException("Malformed or untrusted release notes.", exception);
+        }
     }
     public static void CheckSuccessor(VerifiedReleaseNotes? previous, VerifiedReleaseNotes next)
     {
