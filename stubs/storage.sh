@@ -17,6 +17,7 @@ if ! cmp -s "$state/localhost.crt" /usr/local/share/ca-certificates/brivirio-sto
     update-ca-certificates >/dev/null
 fi
 sed -e "s|@STORAGE@|$storage|" -e "s|@STATE@|$state|" -e "s|@PORT@|$port|" "$(dirname "$0")/nginx.conf" > "$state/nginx.conf"
-if [ -f "$state/nginx.pid" ]; then kill "$(cat "$state/nginx.pid")" 2>/dev/null || true; sleep 0.5; fi
+# A storage started before from this state folder stops first.
+if pkill -f "nginx -c $state/nginx.conf"; then sleep 0.5; fi
 nginx -c "$state/nginx.conf"
 echo "storage: https://localhost:$port/ serving $storage"

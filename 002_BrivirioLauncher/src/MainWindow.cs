@@ -200,7 +200,7 @@ internal sealed class MainWindow : Form
         news.Visible = game.Installed is not null;
         landscape.Visible = game.Installed is null;
         news.SetGameVersion(game.Installed?.ContentVersion);
-        action.Text = game.Ready ? "&Play" : game.Installed is null ? "&Install" : "&Update";
+        action.Text = game.Installed is null ? "&Install" : game.NeedsUpdate || game.Pending ? "&Update" : "&Play";
         action.Enabled = game.Ready || game.RealmMatches && game.RunningMessage is null;
         if (game.Ready)
         {
