@@ -9,7 +9,7 @@ port=${STORAGE_PORT:-8443}
 export WINEPREFIX=$run/wine WINEDEBUG=${WINEDEBUG:--all} WINEDLLOVERRIDES="ncrypt=n,b"
 
 missing=()
-for package in wine64 wine xvfb xauth fonts-liberation nginx openssl ca-certificates gcc-mingw-w64-x86-64 python3; do
+for package in wine64 wine xvfb xauth fonts-liberation nginx openssl ca-certificates procps gcc-mingw-w64-x86-64 python3; do
     dpkg -s "$package" >/dev/null 2>&1 || missing+=("$package")
 done
 if [ ${#missing[@]} -gt 0 ]; then
