@@ -110,11 +110,9 @@ public sealed class Installer {
 			foreach (var file in old.Manifest.Files) {
 				var path = Format.Under(Game, file.Path);
 				if (wanted.Count == 0 || !file.Chunks.Any(c => wanted.ContainsKey(c.Hash)) || !File.Exists(path)) continue;
-				await Chunker.ScanAsync(path, file.Path, async (chunk, _, bytes) => {
-					if (!wanted.Remove(chunk.Hash)) return;
-					var temporary = ChunkPath(chunk.Hash) + ".tmp";
-					await File.WriteAllBytesAsync(temporary, bytes, ct);
-					File.Move(temporary, ChunkPath(chunk.Hash), true);
+				await Chunker.ScanAsync(path, file.Path, (chunk, _, bytes) => {
+					if (wanted.Remove(chunk.Hash)) Format.AtomicWrite(ChunkPath(chunk.Hash), bytes.ToArray());
+					return Task.CompletedTask;
 				}, ct);
 			}
 		var missing = needed.Where(c => !File.Exists(ChunkPath(c.Hash))).ToList();
