@@ -25,8 +25,8 @@ internal sealed class LauncherNewsPanel : UserControl
     private HashSet<string> read = new(StringComparer.Ordinal);
     private bool showingHistory;
     /// <summary>
-    /// True while the list is being repopulated, so clearing and refilling items does not render or
-    /// mark an article as read.
+    /// True while the list is being repopulated, so clearing, refilling and reselecting items does
+    /// not render or mark an article as read.
     /// </summary>
     private bool updatingList;
 
@@ -187,12 +187,12 @@ internal sealed class LauncherNewsPanel : UserControl
         }
 
         releases.EndUpdate();
-        updatingList = false;
         history.Enabled = true;
         // When the previous version is gone, selection falls back to the first article; an empty
         // feed would make index 0 invalid here.
         var index = Array.FindIndex(feed.Articles, n => n.ContentVersion == selected);
         releases.SelectedIndex = index >= 0 ? index : 0;
+        updatingList = false;
         SelectFeatured();
         RefreshUnread();
         // A feed refresh while the journal is open re-renders the article but does not count as
