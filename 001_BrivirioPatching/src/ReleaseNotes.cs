@@ -129,7 +129,14 @@ public sealed class ReleaseNotesClient
         }
         return newest;
     }
-    public ReleaseNotesResult ReadSaved() => new(Known(), true);
+    public ReleaseNotesResult ReadSaved()
+    {
+        // Waits for a running refresh, so the saved copy it reads cannot replace newer notes the
+        // refresh is storing.
+        refresh.Wait();
+        try { return new(Known(), true); }
+        finally { refresh.Release(); }
+    }
     public async Task<ReleaseNotesResult> RefreshAsync(HttpClient http, CancellationToken ct)
     {
         // Refreshes run one at a time so concurrent calls cannot interleave updates to the newest
