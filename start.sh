@@ -19,7 +19,7 @@ fi
 mkdir -p "$run"
 
 # The launcher for Windows and the ncrypt stand-in (stubs/ncrypt) that gives Wine's CNG its ECDSA.
-dotnet publish 002_BrivirioLauncher -c Release -o "$run/publish"
+dotnet publish Brivirio.Launcher -c Release -o "$run/publish"
 x86_64-w64-mingw32-gcc -O2 -s -shared -o "$run/ncrypt.dll" stubs/ncrypt/ncrypt.c stubs/ncrypt/ncrypt.def -lbcrypt
 
 # The stand-in storage with a first release, and the launcher's configuration pointing at it.

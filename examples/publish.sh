@@ -33,7 +33,7 @@ open('$game/data/world.bin', 'wb').write(data)"
         ;;
     launcher)
         out=$run/launcher-$2
-        dotnet publish 002_BrivirioLauncher -c Release -o "$out" -p:LauncherUpdateSequence="$2"
+        dotnet publish Brivirio.Launcher -c Release -o "$out" -p:LauncherUpdateSequence="$2"
         cp "$run/launcher.json" "$out/"
         publish launcher "$out" "$2" "1.0.$2" "$(python3 -c "import json; print(json.load(open('$run/launcher.json'))['patchBaseUrl'])")"
         ;;
