@@ -42,7 +42,7 @@ public static partial class Format {
   foreach(var f in manifest.Files){ValidatePath(f.Path);ValidateHash(f.Hash);if(!paths.Add(f.Path)||f.Size<0||f.Chunks.Count>1000000)throw new InvalidDataException("Invalid file entry.");long sum=0;
    // A chunk hash must always carry the same size across the whole release, and sizes run from 1
    // byte to 4 MiB. The checked sum throws on overflow instead of wrapping.
-   foreach(var c in f.Chunks){ValidateHash(c.Hash);if(c.Size<1||c.Size>4194304||(hashes.TryGetValue(c.Hash,out var known)&&known!=c.Size))throw new InvalidDataException("Invalid chunk size.");hashes[c.Hash]=c.Size;sum=checked(sum+c.Size);}
+   foreach(var c in f.Chunks){ValidateHash(c.Hash);if(c.Size<1||c.Size>Chunker.Maximum||(hashes.TryGetValue(c.Hash,out var known)&&known!=c.Size))throw new InvalidDataException("Invalid chunk size.");hashes[c.Hash]=c.Size;sum=checked(sum+c.Size);}
    // A file with no chunks passes only when its size is 0.
    if(sum!=f.Size)throw new InvalidDataException("File length mismatch.");}
   // Walks each path's ancestors, so "a/b" and "a" in the same release fail, since one name cannot
