@@ -205,8 +205,7 @@ internal sealed class LauncherNewsPanel : UserControl
 
     private void SelectFeatured()
     {
-        var note = Featured;
-        hero.SetArticle(note);
+        hero.SetArticle(Featured);
     }
 
     private void RefreshUnread()

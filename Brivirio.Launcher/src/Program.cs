@@ -29,8 +29,7 @@ internal static class LauncherSelfUpdate
             {
                 throw new IOException("Invalid launcher plan size.");
             }
-            var content = File.ReadAllBytes(plan);
-            executable = Format.Read<LauncherUpdatePlan>(content).TargetExecutable;
+            executable = Format.Read<LauncherUpdatePlan>(File.ReadAllBytes(plan)).TargetExecutable;
         }
         return new(root, trust.PatchBaseUrl, trust.PublicKeyPem, Sequence, executable);
     }
@@ -205,8 +204,7 @@ internal static class LauncherSelfUpdate
         // host therefore only ever sees a complete ack.
         using (var stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None))
         {
-            var content = Format.Serialize(new LauncherUpdateAck(nonce, Sequence, release.Release.ExecutableSha256));
-            await stream.WriteAsync(content);
+            await stream.WriteAsync(Format.Serialize(new LauncherUpdateAck(nonce, Sequence, release.Release.ExecutableSha256)));
             await stream.FlushAsync();
             stream.Flush(true);
         }

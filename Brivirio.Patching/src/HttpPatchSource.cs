@@ -60,13 +60,12 @@ public sealed class HttpPatchSource : IPatchSource, IDisposable
         CancellationToken ct)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(partialPath)!);
-        var done = 0L;
         using var file = new FileStream(
             partialPath,
             FileMode.OpenOrCreate,
             FileAccess.ReadWrite,
             FileShare.None);
-        done = file.Length;
+        var done = file.Length;
         // A partial longer than the chunk cannot be resumed, so it fails here rather than
         // producing a bad hash later.
         if (done > chunk.Size) throw new InvalidDataException("Partial too large.");

@@ -10,7 +10,7 @@ public static partial class Format {
  public static readonly JsonSerializerOptions Json=new(JsonSerializerDefaults.Web){WriteIndented=true};
  public static string Hash(ReadOnlySpan<byte>bytes)=>Convert.ToHexStringLower(SHA256.HashData(bytes));
  public static byte[] Serialize<T>(T value)=>JsonSerializer.SerializeToUtf8Bytes(value,Json);
- public static T Read<T>(ReadOnlySpan<byte>bytes){var x=JsonSerializer.Deserialize<T>(bytes,Json)??throw new InvalidDataException("Empty JSON.");return x;}
+ public static T Read<T>(ReadOnlySpan<byte>bytes)=>JsonSerializer.Deserialize<T>(bytes,Json)??throw new InvalidDataException("Empty JSON.");
  /// <summary>
  /// Chunks are spread by the first two hex characters, so "ab12…" goes under "chunks/ab/".
  /// </summary>
