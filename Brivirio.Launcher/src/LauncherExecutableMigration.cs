@@ -11,7 +11,7 @@ internal static class LauncherExecutableMigration
     internal static bool IsLegacyProcess =>
         string.Equals(
             Path.GetFileName(Environment.ProcessPath),
-            "BrivirioLauncher.exe",
+            LauncherUpdater.ExecutableName,
             StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
@@ -96,8 +96,8 @@ internal static class LauncherExecutableMigration
     private static void UpdateKnownShortcuts()
     {
         var root = Path.GetFullPath(AppContext.BaseDirectory);
-        var retired = Path.Combine(root, "BrivirioLauncher.exe");
-        var executable = Path.Combine(root, "StonewakeLauncher.exe");
+        var retired = Path.Combine(root, LauncherUpdater.ExecutableName);
+        var executable = Path.Combine(root, LauncherUpdater.CanonicalExecutableName);
         // Without the new executable, repointing would leave shortcuts pointing at nothing.
         if (!File.Exists(executable)) return;
         var startMenu = Environment.GetFolderPath(Environment.SpecialFolder.Programs);

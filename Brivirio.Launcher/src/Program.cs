@@ -15,14 +15,14 @@ internal static class LauncherSelfUpdate
     internal static LauncherUpdater Engine(string root, string? job = null)
     {
         var trust = LauncherUpdater.ReadTrust(root);
-        string executable = string.Equals(Path.GetFileName(Environment.ProcessPath), "StonewakeLauncher.exe",
+        string executable = string.Equals(Path.GetFileName(Environment.ProcessPath), LauncherUpdater.CanonicalExecutableName,
             StringComparison.OrdinalIgnoreCase)
-            ? "StonewakeLauncher.exe" : "BrivirioLauncher.exe";
+            ? LauncherUpdater.CanonicalExecutableName : LauncherUpdater.ExecutableName;
         if (job is not null)
         {
             // The job folder is checked before plan.json is read, because the plan is what chooses
             // the executable name.
-            new LauncherUpdater(root, trust.PatchBaseUrl, trust.PublicKeyPem, Sequence, "BrivirioLauncher.exe").GuardJob(job);
+            new LauncherUpdater(root, trust.PatchBaseUrl, trust.PublicKeyPem, Sequence, LauncherUpdater.ExecutableName).GuardJob(job);
             string plan = Path.Combine(job, "plan.json");
             // Caps the plan at 64 KiB (65536 bytes) before it is read into memory.
             if (new FileInfo(plan).Length > 65536)
@@ -82,7 +82,7 @@ internal static class LauncherSelfUpdate
         {
             var root = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar);
             var host = new DirectoryInfo(root);
-            if (Path.GetFileName(Environment.ProcessPath) != "update-host.exe" ||
+            if (Path.GetFileName(Environment.ProcessPath) != LauncherUpdater.HostName ||
                 host.Parent?.Name != ".launcher-update" ||
                 host.Parent.Parent is null ||
                 !string.Equals(root, Path.GetFullPath(job), StringComparison.OrdinalIgnoreCase))
@@ -273,7 +273,7 @@ internal static class LauncherSelfUpdate
         foreach (var job in finished)
         {
             if (job != newest) { updater.DeleteJob(job); continue; }
-            foreach (var name in new[] { "package.zip", "update-host.exe", "ack.json" })
+            foreach (var name in new[] { "package.zip", LauncherUpdater.HostName, "ack.json" })
             {
                 File.Delete(Path.Combine(job, name));
             }
@@ -283,7 +283,7 @@ internal static class LauncherSelfUpdate
                 foreach (var path in Directory.EnumerateFiles(stage))
                 {
                     var name = Path.GetFileName(path);
-                    if (name is "BrivirioLauncher.exe" or "launcher.json" or "README.txt") File.Delete(path);
+                    if (name is LauncherUpdater.ExecutableName or "launcher.json" or "README.txt") File.Delete(path);
                 }
                 // The stage folder is removed only once it is empty. Other staged files are left
                 // in place.

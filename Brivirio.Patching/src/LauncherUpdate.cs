@@ -79,7 +79,7 @@ public sealed record LauncherUpdatePlan
     /// TargetExecutable is the only optional parameter, so it must stay last; callers that omit it
     /// get "BrivirioLauncher.exe".
     /// </summary>
-    public LauncherUpdatePlan(int ParentPid, long ParentStartTicks, string OriginalHash, string ConfigurationHash, string ManifestHash, string Nonce, string TargetExecutable = "BrivirioLauncher.exe")
+    public LauncherUpdatePlan(int ParentPid, long ParentStartTicks, string OriginalHash, string ConfigurationHash, string ManifestHash, string Nonce, string TargetExecutable = LauncherUpdater.ExecutableName)
     {
         // Values are stored as given, with no validation of the process id, ticks or hash strings.
         this.ParentPid = ParentPid;
