@@ -147,11 +147,11 @@ internal sealed class LandscapePanel : Panel
         // The crest is 128 logical pixels, capped at 36% of the panel height so short windows
         // still fit.
         var size = Math.Min(128 * dpi, Height * 0.36f);
-        var lockCenter = 40 * dpi + size / 2;
-        var lockTop = Height - size / 2 - 48 * dpi;
+        var crestCenterX = 40 * dpi + size / 2;
+        var crestCenterY = Height - size / 2 - 48 * dpi;
         // The halo is 1.6 times the crest size, centred on it, and fades from 140 alpha to
         // transparent at its edge.
-        var halo = new RectangleF(lockCenter - size * 0.8f, lockTop - size * 0.8f, size * 1.6f, size * 1.6f);
+        var halo = new RectangleF(crestCenterX - size * 0.8f, crestCenterY - size * 0.8f, size * 1.6f, size * 1.6f);
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         using (var path = new GraphicsPath())
         {
@@ -163,12 +163,12 @@ internal sealed class LandscapePanel : Panel
             };
             graphics.FillEllipse(haloBrush, halo);
         }
-        graphics.DrawImage(crest, lockCenter - size / 2, lockTop - size / 2, size, size);
+        graphics.DrawImage(crest, crestCenterX - size / 2, crestCenterY - size / 2, size, size);
         using var wordmark = new Font("Georgia", 32, FontStyle.Bold);
         // 0.62 times the size from the crest centre puts the wordmark just past the crest's right
         // edge at 0.5.
-        var textLeft = (int)(lockCenter + size * 0.62f);
-        var bounds = new Rectangle(textLeft, (int)(lockTop - 42 * dpi), Width - textLeft - (int)(32 * dpi), (int)(84 * dpi));
+        var textLeft = (int)(crestCenterX + size * 0.62f);
+        var bounds = new Rectangle(textLeft, (int)(crestCenterY - 42 * dpi), Width - textLeft - (int)(32 * dpi), (int)(84 * dpi));
         var shadow = bounds;
         // The shadow copy is drawn first, offset by (2, 3), so the gold text sits on top of it.
         shadow.Offset((int)(2 * dpi), (int)(3 * dpi));
