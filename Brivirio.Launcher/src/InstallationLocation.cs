@@ -11,12 +11,12 @@ internal static class InstallationLocation
         var applicationRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(launcherDirectory));
         if (string.IsNullOrWhiteSpace(savedPath)) return applicationRoot;
         var saved = Path.TrimEndingDirectorySeparator(Path.GetFullPath(savedPath));
-        var recordedApplicationRoot = Path.Combine(localApplicationData, "Brivirio");
+        var perUserApplicationRoot = Path.Combine(localApplicationData, "Brivirio");
         // A saved path equal to the default per-user folder is dropped unless it holds a game
         // folder or patch stage, chunks or transaction file.
         return string.Equals(
             saved,
-            Path.TrimEndingDirectorySeparator(Path.GetFullPath(recordedApplicationRoot)),
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(perUserApplicationRoot)),
             StringComparison.OrdinalIgnoreCase)
             && !Directory.Exists(Path.Combine(saved, "game"))
             && !Directory.Exists(Path.Combine(saved, ".patch", "stage"))
